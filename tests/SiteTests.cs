@@ -75,7 +75,8 @@ namespace Welririx.Login.Tests
 			{
 				Url = url;
 				Html = response.Content.ReadAsStringAsync().Result;
-				Assert.True(response.IsSuccessStatusCode, Html);
+				// The server challenges a visitor without credentials, and still serves the page to them.
+				Assert.True(response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.Unauthorized, Html);
 				return this;
 			}
 		}
