@@ -1,6 +1,5 @@
 // Stand-in for the framework's access control (Welririx.Core.AccessControl): the user component, on
 // App_Data/<database>.users, a line a user: name|password|windows name|last windows name|status. See README.
-using System.IO;
 using System.Linq;
 using Welririx.Core.Business;
 using Welririx.Core.Data;
@@ -46,22 +45,16 @@ namespace Welririx.Core.AccessControl
 		public string UserName { get; set; }
 		public CDBProvider GetProvider() => provider;
 
-		string FilePath => ServerApplication.DataPath(provider.Name + ".users");
+		string FileName => provider.Name + ".users";
 		string Password => row[1];
 		string Status => row[4];
 
 		Result Find(int column, string value)
 		{
-			row = File.ReadAllLines(FilePath).Select(l => l.Split('|')).FirstOrDefault(r => r[column] == value);
+			row = ServerApplication.ReadRows(FileName).FirstOrDefault(r => r[column] == value);
 			if (row == null)
 				return Result.NoDataFound;
 			UserName = row[0];
-			return Result.Success;
-		}
-
-		Result Store()
-		{
-			File.WriteAllLines(FilePath, File.ReadAllLines(FilePath).Select(l => l.Split('|')[0] == row[0] ? string.Join("|", row) : l));
 			return Result.Success;
 		}
 
@@ -92,7 +85,7 @@ namespace Welririx.Core.AccessControl
 		public Result Login(string windowsName, string sessionId, bool force)
 		{
 			row[3] = windowsName;
-			return Store();
+			return ServerApplication.WriteRow(FileName, row);
 		}
 
 		public Result ValidatePasswordComplexity(string password)
@@ -114,7 +107,7 @@ namespace Welririx.Core.AccessControl
 		{
 			row[1] = password;
 			row[4] = "Active";
-			return Store();
+			return ServerApplication.WriteRow(FileName, row);
 		}
 	}
 }

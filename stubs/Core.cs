@@ -53,6 +53,22 @@ namespace Welririx.Core
 
 		internal static string DataPath(string file) => Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", file);
 
+		/// <summary>The lines of an App_Data file, split at '|'.</summary>
+		internal static List<string[]> ReadRows(string file) => File.ReadAllLines(DataPath(file)).Select(l => l.Split('|')).ToList();
+
+		/// <summary>Writes the row in place of the one with the same first field, or adds it.</summary>
+		internal static Result WriteRow(string file, string[] row)
+		{
+			var rows = ReadRows(file);
+			int index = rows.FindIndex(r => r[0] == row[0]);
+			if (index < 0)
+				rows.Add(row);
+			else
+				rows[index] = row;
+			File.WriteAllLines(DataPath(file), rows.Select(r => string.Join("|", r)));
+			return Result.Success;
+		}
+
 		/// <summary>One database for each App_Data/&lt;name&gt;.users, sorted by name.</summary>
 		public static StringCollection GetLoadedProviderMonikers()
 		{
@@ -148,7 +164,6 @@ namespace Welririx.Core.Prefs
 	/// windows name|database|login.</summary>
 	public class WindowsPrincipalPreferences
 	{
-		static string FilePath => ServerApplication.DataPath("preferences");
 		readonly string windowsName = UI.Web.Identity.CurrentUser;
 
 		public static WindowsPrincipalPreferences CurrentPrincipalPreferences
@@ -156,7 +171,7 @@ namespace Welririx.Core.Prefs
 			get
 			{
 				var preferences = new WindowsPrincipalPreferences();
-				var row = File.ReadAllLines(FilePath).Select(l => l.Split('|')).FirstOrDefault(r => r[0] == preferences.windowsName);
+				var row = ServerApplication.ReadRows("preferences").FirstOrDefault(r => r[0] == preferences.windowsName);
 				if (row != null)
 				{
 					preferences.PreferredDataProvider = row[1];
@@ -169,12 +184,6 @@ namespace Welririx.Core.Prefs
 		public string PreferredDataProvider { get; set; }
 		public string PreferredLogin { get; set; }
 
-		public Result Save()
-		{
-			var lines = File.ReadAllLines(FilePath).Where(l => l.Split('|')[0] != windowsName).ToList();
-			lines.Add(windowsName + "|" + PreferredDataProvider + "|" + PreferredLogin);
-			File.WriteAllLines(FilePath, lines);
-			return Result.Success;
-		}
+		public Result Save() => ServerApplication.WriteRow("preferences", new[] { windowsName, PreferredDataProvider, PreferredLogin });
 	}
 }
