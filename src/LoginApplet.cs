@@ -109,6 +109,7 @@ namespace Welririx.Login
 			ClearStateValue("InvalidWindowsName");
 			ClearStateValue(ALREADY_LOGGED_ON_FROM_ID);
 			ClearStateValue("TempUser");
+			ClearStateValue("PasswordExpired");
 			ClearStateValue(AUTOLOGIN_ERROR);
 		}
 
@@ -438,8 +439,9 @@ namespace Welririx.Login
 								  && (lastUser.CompareTo(Identity.CurrentUser) != 0))
 								{
 									// Zero marks the prompt as coming from the manual login;
-									// single sign-on stores 1.
+									// single sign-on stores 1. An expired password is kept for the answer.
 									SaveStateValue(ALREADY_LOGGED_ON_FROM_ID, 0);
+									SaveStateValue("PasswordExpired", verified);
 									message = "";
 									ServerApplication.Strings.LoadLocalString(ref message, this, "UserAlreadyLogin");
 									message = string.Format(message, lastUser, user.UserName);
@@ -501,7 +503,7 @@ namespace Welririx.Login
 					if (alreadyLoggedOnBoxCameFrom == 1)
 						PerformSingleSignOn(true);
 					else
-						retVal += LoginAfterCheck(false);
+						retVal += LoginAfterCheck(GetStateValue<bool>("PasswordExpired"));
 				}
 				else if (alreadyLoggedOnBoxCameFrom == 1)
 				{
@@ -530,7 +532,7 @@ namespace Welririx.Login
 		/// </summary>
 		private bool PerformSingleSignOn(bool force)
 		{
-			// Returns true once a user was found, even when the login waits on the
+			// Returns true once a user was found and logged in, or when the login waits on the
 			// already-logged-on prompt.
 			bool success			   = false;
 			if (AttemptSingleSignOn)
@@ -599,17 +601,22 @@ namespace Welririx.Login
 								else
 								{
 									result += user.Login(Identity.CurrentUser, Page.Session.SessionID, true);
-									Page.Session[SessionConstants.CurrentUser]          = user;
-									// The window and time of this request are stored for the
-									// session checks that follow.
-									Page.Session[SessionConstants.LastRequestWindowID]  = Context.InstanceId;
-									Page.Session[SessionConstants.LastRequestDateTime]  = DateTime.Now;
-									Page.Session[LOGGED_IN_USING_SSO]					= true;
-									DefaultHomeRule();
+									if (result.IsSuccess)
+									{
+										Page.Session[SessionConstants.CurrentUser]          = user;
+										// The window and time of this request are stored for the
+										// session checks that follow.
+										Page.Session[SessionConstants.LastRequestWindowID]  = Context.InstanceId;
+										Page.Session[SessionConstants.LastRequestDateTime]  = DateTime.Now;
+										Page.Session[LOGGED_IN_USING_SSO]					= true;
+										DefaultHomeRule();
+									}
+									else
+										success = false;
 								}
 							}
 						}
-						// An error is flagged only when no user was found; the flag makes the
+						// An error is flagged only when no user was logged in; the flag makes the
 						// login page show AutoLoginError.
 						if (!success && result.HasFailed)
 						{

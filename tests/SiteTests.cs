@@ -163,8 +163,10 @@ namespace Welririx.Login.Tests
 		[Fact]
 		public void ExpiredPasswordMustBeChangedBeforeGoingHome()
 		{
+			Assert.StartsWith("/Core/Login/PasswordExpired.aspx?instance=", SignInPage(@"CORP\laptop7").SignIn("bob", "Bob#2024").View);
 			var page = SignInPage(@"CORP\bob").SignIn("bob", "Bob#2024");
-			Assert.StartsWith("/Core/Login/PasswordExpired.aspx?instance=", page.View);
+			Assert.Contains(Box(Text("LoginApplet", "UserAlreadyLogin", @"CORP\laptop7", "bob"), true), page.Html);
+			Assert.StartsWith("/Core/Login/PasswordExpired.aspx?instance=", page.Post("__MSGBOX=Yes").View);
 			page.Follow();
 			Func<string, string, string> change = (first, second) => page.Post("ebNew1=" + first, "ebNew2=" + second, "btnOk=OK").Html;
 			Assert.Contains(ErrorAt(Text("PasswordExpiredApplet", "ConfirmPassword"), "ebNew1"), change("NewPass#99", "NewPass#98"));
