@@ -378,7 +378,7 @@ namespace Welririx.Login
 					retVal += user.Load();
 				}
 
-				bool userolEx = false;
+				bool userExists = false;
 				if (retVal.IsSuccess)
 				{
 					// A successful load can still report no data; that means the name does not
@@ -396,15 +396,15 @@ namespace Welririx.Login
 						// single-quoted script string.
 						userInvalid = HttpUtility.JavaScriptStringEncode(userInvalid);
 						retVal += Page.AddCommand(new CmdRenderScript("GetView().$('body').inforSignInDialog('showError','" + userInvalid + "',GetView().$('#userId'));"));
-						userolEx = false;
+						userExists = false;
 					}
 					else
-						userolEx = true;
+						userExists = true;
 				}
 
 				if (retVal.IsSuccess)
 				{
-					if (userolEx == true)
+					if (userExists == true)
 					{
 						bool verified     = false;
 						bool passwordOkay = false;
