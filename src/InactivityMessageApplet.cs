@@ -30,11 +30,9 @@ namespace Welririx.Login
 		/// <returns></returns>
 		public override Result InitView()
 		{
-			Result retVal = Result.Success;
 			// Shows the page in a 600 by 236 modal window; the result of opening it is what
 			// InitView reports.
-			retVal = OpenModalWindow(this.PageUrl,600,236, "Inactivity Warning");
-			return retVal;
+			return OpenModalWindow(this.PageUrl,600,236, "Inactivity Warning");
 		}
 
 		/// <summary>

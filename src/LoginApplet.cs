@@ -121,7 +121,6 @@ namespace Welririx.Login
 		/// </summary>
 		protected override Result InitialLoad()
 		{
-			Result retVal = Result.Success;
 			bool bDisplayMessage = false;
 			// Each state value is checked for null before the cast, since a first visit may not
 			// have saved it.
@@ -246,8 +245,7 @@ namespace Welririx.Login
 				SetSecurityMessage(tempString);
 			}
 
-			retVal = base.InitialLoad ();
-			return retVal;
+			return base.InitialLoad ();
 		}
 
 		/// <summary>
@@ -385,8 +383,7 @@ namespace Welririx.Login
 					// exist in the chosen database.
 					if (retVal.Code == Result.NoDataFound.Code)
 					{
-						string userInvalid = "";
-						userInvalid = LoadLocalString("UserNotFoundMessage", userInfo, db);
+						string userInvalid = LoadLocalString("UserNotFoundMessage", userInfo, db);
 						// try to clean up all \s\s\s\s -based spacing vs encoding, to get it to look identical between to the framework and Windows:
 						userInvalid = HtmlUtils.EscapeText(userInvalid);
 						// Turning non-breaking spaces back into plain spaces lets the browser wrap
@@ -411,8 +408,7 @@ namespace Welririx.Login
 						retVal += user.ComparePassword(passInfo, out passwordOkay);
 						if (retVal.IsSuccess && (passwordOkay == false))
 						{
-							string passwordInvalid = "";
-							passwordInvalid = LoadLocalString("PasswordIncorrectMessage");
+							string passwordInvalid = LoadLocalString("PasswordIncorrectMessage");
 							retVal += Page.AddCommand(new CmdRenderScript("GetView().$('body').inforSignInDialog('showError','" + passwordInvalid + "',GetView().$('#password'));"));
 						}
 
@@ -458,15 +454,13 @@ namespace Welririx.Login
 						// shown message box.
 						if (retVal.Code == AccessControl.ACErrorCodes.EmployeeNotActive)
 						{
-							string employeeNotActiveMessage = "";
-							employeeNotActiveMessage = ServerApplication.Strings.LoadLocalString("EmployeeNotActiveMessage", this);
+							string employeeNotActiveMessage = ServerApplication.Strings.LoadLocalString("EmployeeNotActiveMessage", this);
 							retVal = OpenMessageBox(employeeNotActiveMessage);
 						}
 
 						if (retVal.Code == AccessControl.ACErrorCodes.AccountLockedOut)
 						{
-							string userTooManyLoginAttempts = "";
-							userTooManyLoginAttempts = ServerApplication.Strings.LoadLocalString("TooManyLoginAttempts",this);
+							string userTooManyLoginAttempts = ServerApplication.Strings.LoadLocalString("TooManyLoginAttempts",this);
 							retVal = OpenMessageBox(userTooManyLoginAttempts);
 						}
 					}
@@ -562,8 +556,7 @@ namespace Welririx.Login
 					Result result = ServerApplication.GetProvider(db, out provider);
 					if (result.HasFailed)
 					{
-						string message = null;
-						message = LoadLocalString("ErrorGettingProvider", db);
+						string message = LoadLocalString("ErrorGettingProvider", db);
 						OpenMessageBox(message);
 					}
 

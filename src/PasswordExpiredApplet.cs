@@ -25,10 +25,8 @@ namespace Welririx.Login
 		/// <returns></returns>
 		public override Result InitView()
 		{
-			Result retVal = Result.Success;
 			// Opens this page as a 300 by 186 modal window.
-			retVal = OpenModalWindow(this.PageUrl,300,186, "Password Expired");
-			return retVal;
+			return OpenModalWindow(this.PageUrl,300,186, "Password Expired");
 		}
 		#endregion
 
@@ -101,8 +99,7 @@ namespace Welririx.Login
 					retVal = CurrentUser.SetPassword(password1);
 					if (retVal.IsSuccess)
 					{
-						message = "PasswordChanged";
-						message = ServerApplication.Strings.LoadLocalString(message);
+						message = ServerApplication.Strings.LoadLocalString("PasswordChanged");
 						message = ServerApplication.Strings.LoadLocalString(message, this);
                        // Closing with true tells PasswordChanged in LoginApplet to go on to the
                        // home page.
