@@ -403,7 +403,7 @@ namespace Welririx.Login
 				{
 					if (userExists == true)
 					{
-						bool verified     = false;
+						bool passwordExpired = false;
 						bool passwordOkay = false;
 						retVal += user.ComparePassword(passInfo, out passwordOkay);
 						if (retVal.IsSuccess && (passwordOkay == false))
@@ -412,11 +412,11 @@ namespace Welririx.Login
 							retVal += Page.AddCommand(new CmdRenderScript("GetView().$('body').inforSignInDialog('showError','" + passwordInvalid + "',GetView().$('#password'));"));
 						}
 
-						// An expired password counts as verified: login goes on, and
+						// An expired password still counts as a match: login goes on, and
 						// LoginAfterCheck then sends the user to change it.
 						if (retVal.Code == AccessControl.ACErrorCodes.PasswordExpired)
 						{
-							verified     = true;
+							passwordExpired = true;
 							retVal       = Result.Success;
 							passwordOkay = true;
 						}
@@ -437,7 +437,7 @@ namespace Welririx.Login
 									// Zero marks the prompt as coming from the manual login;
 									// single sign-on stores 1. An expired password is kept for the answer.
 									SaveStateValue(ALREADY_LOGGED_ON_FROM_ID, 0);
-									SaveStateValue("PasswordExpired", verified);
+									SaveStateValue("PasswordExpired", passwordExpired);
 									message = "";
 									ServerApplication.Strings.LoadLocalString(ref message, this, "UserAlreadyLogin");
 									message = string.Format(message, lastUser, user.UserName);
@@ -447,7 +447,7 @@ namespace Welririx.Login
 										CmdShowMessageBox.MessageBoxButton.No);
 								}
 								else
-									retVal += LoginAfterCheck(verified);
+									retVal += LoginAfterCheck(passwordExpired);
 							}
 						}
 						// Checked after the login flow, these codes replace the result with the
